@@ -63,12 +63,12 @@ namespace BMS_PC
                 // WebView2 setup starts only once the window has loaded.
                 await WaitForLoadedAsync();
                 await WebView2Helper.InitializeAsync(WebView, new WebView2Helper.Options(
-                    Debug: Consts.DEBUG_MODE,
-                    AllowHosts: Consts.ALLOW_HOSTS,
-                    OnMessage: json => WebNativeCommunicationService.DoAction(WebView, json),
+                    EnableDevTools: Consts.DEBUG_MODE,
+                    AllowedHosts: Consts.ALLOW_HOSTS,
+                    OnWebMessageJson: json => WebNativeCommunicationService.DoAction(WebView, json),
                     WipeProfileOnStart: true,
-                    OnStatus: url => { },
-                    FallbackUrl: Consts.WEBVIEW2_REMOTE_URL
+                    OnExternalOpen: url => { },
+                    InitialUrl: Consts.WEBVIEW2_REMOTE_URL
                 ), null);
             }
             catch (Exception ex)

@@ -20,7 +20,8 @@ namespace BMS_PC.Helper
             Action<string>? OnWebMessageJson = null, // chrome.webview.postMessage 的處理（JSON 字串）
             bool VerifyMessageSource = false,        // 驗證訊息來源（預設關閉；開啟需 AllowedHosts）
             Action<string>? OnExternalOpen = null,   // 外部連結被交給瀏覽器時回呼
-            string? InitialUrl = null                // 要顯示的初始網址（若希望此 Helper 順便導覽）
+            string? InitialUrl = null,               // 要顯示的初始網址（若希望此 Helper 順便導覽）
+            bool WipeProfileOnStart = false          // 初始化時清除 WebView2 設定檔的瀏覽資料（Cookie、快取等）
         );
 
         // ===== 對外：一鍵初始化 =====
@@ -35,6 +36,8 @@ namespace BMS_PC.Helper
 
             // 2) 設定選項
             ConfigureDevTools(cwv2, opts.EnableDevTools);
+            if (opts.WipeProfileOnStart)
+                await cwv2.Profile.ClearBrowsingDataAsync(); // 須在初始導覽之前
 
             // 3) 事件串接（可反訂閱）
             if (opts.OnWebMessageJson is not null)

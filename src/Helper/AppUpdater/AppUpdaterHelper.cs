@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using NuGet.Versioning;
 using System.Threading;
 using BMS_PC.Common; 
 
