@@ -39,8 +39,8 @@ namespace BMS_PC.Helper.AppUpdater
         public static UpdateAnalysisResult AnalysisResult { get; private set; }
         public static async Task CheckUpdateAsync(System.Windows.Window? owner = null, CancellationToken ct = default)
         {
-            AnalysisResult = await AnalyzeUpdateAsync(ct);
             if (!UpdateManager.IsInstalled) return;
+            AnalysisResult = await AnalyzeUpdateAsync(ct);
             var info = await UpdateManager.CheckForUpdatesAsync();
             if (info is null) return;
             
@@ -170,9 +170,9 @@ namespace BMS_PC.Helper.AppUpdater
             result.HasUpdate = remoteVersion > currentVersion;
             result.PolicyMessage = updatePolicy.Message ?? "";
 
-            // 判斷是否強制更新（大版本號或中版本號不同）
+            // 判斷是否強制更新（大版本號較新，或大版本號相同而中版本號較新）
             result.IsForce = remoteVersion.Major > currentVersion.Major ||
-                      remoteVersion.Minor > currentVersion.Minor;
+                      (remoteVersion.Major == currentVersion.Major && remoteVersion.Minor > currentVersion.Minor);
             result.Reason = $"Remote: {remoteVersion} > Current: {currentVersion}";
             return result;
         }

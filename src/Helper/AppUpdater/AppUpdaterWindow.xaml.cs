@@ -21,7 +21,7 @@ namespace BMS_PC.Helper.AppUpdater
 
         public string UpdateTypeText { get => _updateTypeText; set { _updateTypeText = value; OnPropertyChanged(); } }
         private string _updateTypeText = "";
-        public string TargetVersionText { get => _targetVersionText; set { _targetVersionText = value; OnPropertyChanged(nameof(VersionLine)); } }
+        public string TargetVersionText { get => _targetVersionText; set { _targetVersionText = value; OnPropertyChanged(); OnPropertyChanged(nameof(VersionLine)); } }
         private string _targetVersionText = "";
         public string DebugLine { get => _debugLine; set { _debugLine = value; OnPropertyChanged(); } }
         private string _debugLine = "";
