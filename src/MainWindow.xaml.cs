@@ -28,7 +28,7 @@ namespace BMS_PC
         /// </summary>
         private void SetWindowTitle()
         {
-            var version = BMS_PC.Helper.AppUpdater.AppUpdaterHelper.GetCurrentVersionAsync();
+            var version = AppUpdaterHelper.GetCurrentVersion();
             var versionText = version != null ? $"v{version}" : "";
             var appName = "卡爾世達營管系統";
             Title = $"{appName} {versionText}";

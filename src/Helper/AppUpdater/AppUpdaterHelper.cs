@@ -67,7 +67,7 @@ namespace BMS_PC.Helper.AppUpdater
         /// 獲取當前應用程式的版本。
         /// </summary>
         /// <returns>回傳一個 SemanticVersion 物件表示當前版本。</returns>
-        public static SemanticVersion GetCurrentVersionAsync()
+        public static SemanticVersion GetCurrentVersion()
         {
             var asm = Assembly.GetExecutingAssembly().GetName().Version;
             var verByAsm = asm is not null ? new SemanticVersion(asm.Major, asm.Minor, asm.Build) : null;
@@ -145,7 +145,7 @@ namespace BMS_PC.Helper.AppUpdater
 
         public static async Task<UpdateAnalysisResult> AnalyzeUpdateAsync(CancellationToken ct)
         {
-            var currentVersion = GetCurrentVersionAsync();
+            var currentVersion = GetCurrentVersion();
             var updatePolicy = await FetchUpdatePolicyAsync(ct);
 
             UpdateAnalysisResult result = new UpdateAnalysisResult();
