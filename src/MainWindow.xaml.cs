@@ -45,14 +45,14 @@ namespace BMS_PC
             // here would never finish.
             if (IsLoaded) return Task.CompletedTask;
             var tcs = new TaskCompletionSource();
-            void H(object? s, RoutedEventArgs e)
+            void OnLoaded(object? s, RoutedEventArgs e)
             {
                 // Unhooking first keeps the handler to one run; a second SetResult on the same
                 // source would throw.
-                Loaded -= H;
+                Loaded -= OnLoaded;
                 tcs.SetResult();
             }
-            Loaded += H;
+            Loaded += OnLoaded;
             return tcs.Task;
         }
 
