@@ -10,7 +10,7 @@ namespace BMS_PC.Controls.WebViewDebugBanner
     /// <summary>
     /// WebView2 除錯工具欄 UserControl
     /// </summary>
-    public partial class WebViewDebugBanner : UserControl, System.Windows.Markup.IComponentConnector
+    public partial class WebViewDebugBanner : UserControl
     {
         // WebView2 實例
         public static readonly DependencyProperty WebViewProperty =

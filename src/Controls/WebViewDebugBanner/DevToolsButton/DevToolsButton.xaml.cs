@@ -6,7 +6,7 @@ namespace BMS_PC.Controls.WebViewDebugBanner.DevToolsButton
     /// <summary>
     /// DevToolsButton.xaml 的互動邏輯
     /// </summary>
-    public partial class DevToolsButton : UserControl, System.Windows.Markup.IComponentConnector
+    public partial class DevToolsButton : UserControl
     {
         // ==================== 路由事件 ====================
         /// <summary>
