@@ -16,7 +16,7 @@ namespace BMS_PC.Controls.WebViewDebugBanner
         public static readonly DependencyProperty WebViewProperty =
             DependencyProperty.Register(
                 nameof(WebView),
-                typeof(Microsoft.Web.WebView2.Wpf.WebView2),
+                typeof(WebView2),
                 typeof(WebViewDebugBanner),
                 new PropertyMetadata(null));
 
@@ -28,9 +28,9 @@ namespace BMS_PC.Controls.WebViewDebugBanner
                 typeof(WebViewDebugBanner),
                 new PropertyMetadata(false, OnIsDebugModeChanged));
 
-        public Microsoft.Web.WebView2.Wpf.WebView2? WebView
+        public WebView2? WebView
         {
-            get => (Microsoft.Web.WebView2.Wpf.WebView2?)GetValue(WebViewProperty);
+            get => (WebView2?)GetValue(WebViewProperty);
             set => SetValue(WebViewProperty, value);
         }
 

@@ -53,7 +53,7 @@ namespace BMS_PC.Helper.AppUpdater
         /// <summary>
         /// Cancel is shown only while downloading, and never for a mandatory update.
         /// </summary>
-        public System.Windows.Visibility CancelVisible => (IsForceUpdate || !_downloading) ? Visibility.Collapsed : Visibility.Visible;
+        public Visibility CancelVisible => (IsForceUpdate || !_downloading) ? Visibility.Collapsed : Visibility.Visible;
 
         private bool _downloading = false;
 
@@ -73,7 +73,7 @@ namespace BMS_PC.Helper.AppUpdater
                 DialogResult = false; // 不更新
                 Close();              // 關閉視窗
                 // For a mandatory update, declining ends the whole application.
-                System.Windows.Application.Current.Shutdown();  // ✅ 強制結束程式
+                Application.Current.Shutdown();  // ✅ 強制結束程式
             }
             else
             {
@@ -101,10 +101,10 @@ namespace BMS_PC.Helper.AppUpdater
                 // raised by hand.
                 OnPropertyChanged(nameof(CancelVisible));
 
-                var deltas = _info.DeltasToTarget ?? System.Array.Empty<object>();
+                var deltas = _info.DeltasToTarget ?? Array.Empty<VelopackAsset>();
                 // Segments are the deltas plus one, never fewer than one: 2 deltas give 3
                 // segments, none gives 1.
-                int totalSegments = System.Math.Max(1, deltas.Length + 1);
+                int totalSegments = Math.Max(1, deltas.Length + 1);
                 int currentSegment = 1;
 
                 // 進度保險絲：防倒退 + 逐步塞 0–99
@@ -131,7 +131,7 @@ namespace BMS_PC.Helper.AppUpdater
                             // A drop of more than 5 points below the last value counts as the next
                             // segment starting. Smaller dips are absorbed by the clamp below. The
                             // segment count is capped at totalSegments.
-                            currentSegment = System.Math.Min(currentSegment + 1, totalSegments);
+                            currentSegment = Math.Min(currentSegment + 1, totalSegments);
                             // 讓這次迴圈重新從 0 到 99 推進
                             lastP = -1;
                             // Restart the new segment from its own floor so it is not computed
@@ -152,7 +152,7 @@ namespace BMS_PC.Helper.AppUpdater
                         lastOverall = overall;
 
                         // ★ 99 → 100：四捨五入會變 100，改用無條件捨去，封頂 99
-                        int shown = (int)System.Math.Floor(System.Math.Min(99.0, overall));
+                        int shown = (int)Math.Floor(Math.Min(99.0, overall));
                         // Floor and cap at 99, so 99.6 shows as 99 and 100 only appears after the
                         // download call returns.
                         Progress = shown;
