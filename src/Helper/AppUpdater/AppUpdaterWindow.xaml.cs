@@ -73,7 +73,7 @@ namespace BMS_PC.Helper.AppUpdater
                 DialogResult = false; // 不更新
                 Close();              // 關閉視窗
                 // For a mandatory update, declining ends the whole application.
-                Application.Current.Shutdown();  // ✅ 強制結束程式
+                Application.Current.Shutdown();  // 強制結束程式
             }
             else
             {
@@ -151,7 +151,7 @@ namespace BMS_PC.Helper.AppUpdater
                         if (overall < lastOverall) overall = lastOverall;
                         lastOverall = overall;
 
-                        // ★ 99 → 100：四捨五入會變 100，改用無條件捨去，封頂 99
+                        // 99 → 100：四捨五入會變 100，改用無條件捨去，封頂 99
                         int shown = (int)Math.Floor(Math.Min(99.0, overall));
                         // Floor and cap at 99, so 99.6 shows as 99 and 100 only appears after the
                         // download call returns.
