@@ -122,10 +122,8 @@ namespace BMS_PC.Helper.AppUpdater
                     return new UpdatePolicy { HttpStatus = httpStatus, FetchError = $"HTTP Not Success: {httpStatus}" };
                 }
 
-                var policy = JsonSerializer.Deserialize<UpdatePolicy>(raw)
-                             ?? throw new JsonException("無法解析更新政策 JSON");
-
-                return policy;
+                return JsonSerializer.Deserialize<UpdatePolicy>(raw)
+                       ?? throw new JsonException("無法解析更新政策 JSON");
             }
             catch (Exception ex)
             {
@@ -137,8 +135,8 @@ namespace BMS_PC.Helper.AppUpdater
         {
             public bool HasUpdate { get; set; } = false;   // 是否有可用的更新
             public bool IsForce { get; set; } = false;     // 是否強制更新（Major/Minor 差）
-            public SemanticVersion? RemoteVersion { get; set; } = null!;
-            public SemanticVersion? CurrentVersion { get; set; } = null!;
+            public SemanticVersion? RemoteVersion { get; set; }
+            public SemanticVersion? CurrentVersion { get; set; }
             public string PolicyMessage { get; set; } = "";
             public string Reason { get; set; } = "Initial";
         }
